@@ -116,6 +116,8 @@ public class InputWatch : MonoBehaviour
 
         try { CardTap.MenuPending(); } catch (Exception e) { if (photoErr++ < 3) Plugin.L.LogWarning($"[MENU] {e.Message}"); }
         try { CardTap.Resolve(); } catch (Exception e) { if (photoErr++ < 3) Plugin.L.LogWarning($"[TAP] {e.Message}"); }
+        try { CardTap.Box(); } catch (Exception e) { if (photoErr++ < 3) Plugin.L.LogWarning($"[BOX] {e.Message}"); }
+        try { MenuNav.Update(); } catch (Exception e) { if (photoErr++ < 3) Plugin.L.LogWarning($"[NAV] {e.Message}"); }
         try { CloseCard(); } catch (Exception e) { if (cardErr++ < 3) Plugin.L.LogWarning($"[CARD] {e.Message}"); }
 
         if (Plugin.SelectUnderCursor.Value)
