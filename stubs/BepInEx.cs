@@ -18,12 +18,11 @@ namespace BepInEx
     {
         public BepInPlugin(string GUID, string Name, string Version)
         {
-            this.GUID = GUID; this.Name = Name; this.Version = Version;
+            this.GUID = GUID; this.Name = Name;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 }
 

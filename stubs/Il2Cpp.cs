@@ -26,8 +26,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
         public Il2CppStructArray(long size) { items = new T[size]; }
 
-        public int Length => items.Length;
-
         public T this[int i] { get => items[i]; set => items[i] = value; }
     }
 }

@@ -54,8 +54,6 @@ namespace UnityEngine
             AddComponent<RectTransform>();
         }
 
-        public GameObject() : this("New Game Object") { }
-
         public override string name { get => goName; set => goName = value; }
 
         public Transform transform => (Transform)components[0];
@@ -175,8 +173,6 @@ namespace UnityEngine
             p?.children.Add(this);
             if (worldPositionStays) position = world;
         }
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetAsLastSibling()
         {
@@ -308,12 +304,7 @@ namespace UnityEngine
         public static CursorLockMode lockState { get; set; }
     }
 
-    public enum KeyCode
-    {
-        None = 0, Return = 13, Escape = 27, Space = 32,
-        Mouse0 = 323, Mouse1, Mouse2,
-        JoystickButton0 = 330,
-    }
+    public enum KeyCode { Mouse0 = 323, JoystickButton0 = 330 }
 
     /// <summary>Read as it stood at the start of the frame. Pad buttons count as
     /// JoystickButton0 on, by their place on the first pad.</summary>
@@ -330,10 +321,7 @@ namespace UnityEngine
         internal static void NextFrame() { before = now; now = new HashSet<KeyCode>(live); }
 
         public static bool GetKey(KeyCode key) =>
-            key >= KeyCode.JoystickButton0 ? PadButton(key - KeyCode.JoystickButton0, false) : now.Contains(key);
-
-        public static bool GetKeyDown(KeyCode key) =>
-            key >= KeyCode.JoystickButton0 ? PadButton(key - KeyCode.JoystickButton0, true) : now.Contains(key) && !before.Contains(key);
+            key >= KeyCode.JoystickButton0 ? PadButton(key - KeyCode.JoystickButton0) : now.Contains(key);
 
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
 
@@ -347,10 +335,10 @@ namespace UnityEngine
             }
         }
 
-        private static bool PadButton(int i, bool down)
+        private static bool PadButton(int i)
         {
             var pad = Rewired.ReInput.controllers.GetJoystick(0);
-            return pad != null && i < pad.buttonCount && (down ? pad.GetButtonDown(i) : pad.GetButton(i));
+            return pad != null && i < pad.buttonCount && pad.GetButton(i);
         }
     }
 
