@@ -72,6 +72,16 @@ public class MenuTests
     }
 
     [Fact]
+    public void With_nothing_selected_the_remembered_button_comes_before_the_top_left_one()
+    {
+        var b = GenerateCity(out var panel);
+        panel.previouslySelected = b[3];
+        World.Controls.SetMouseInputMode(false);
+        Host.Frame();
+        Assert.Equal(b[3].gameObject, EventSystem.current.currentSelectedGameObject);
+    }
+
+    [Fact]
     public void Another_pad_button_ends_typing_in_a_text_field()
     {
         var b = GenerateCity(out var panel);
@@ -89,12 +99,18 @@ public class MenuTests
         Assert.False(field.isFocused);
     }
 
-    [Fact]
-    public void In_the_city_editor_B_leaves_a_map_sub_mode_and_the_editors_reset_is_skipped()
+    private static PrototypeDebugPanel CityEditor(out RectTransform column)
     {
         World.New();
         var editor = World.UI<PrototypeDebugPanel>("CityEditor", 960, 540, 1920, 1080);
-        var column = World.UI<RectTransform>("CityEditorPanel", 150, 540, 300, 1000, editor.transform);
+        column = World.UI<RectTransform>("CityEditorPanel", 150, 540, 300, 1000, editor.transform);
+        return editor;
+    }
+
+    [Fact]
+    public void In_the_city_editor_B_leaves_a_map_sub_mode_and_the_editors_reset_is_skipped()
+    {
+        var editor = CityEditor(out var column);
         editor.tileEditModeButton = World.UI<ButtonController>("Tiles", 150, 900, 200, 60, column);
         editor.streetsEditModeButton = World.UI<ButtonController>("Streets", 150, 800, 200, 60, column);
         var city = World.Add<CityEditorController>();
@@ -111,6 +127,22 @@ public class MenuTests
         Assert.Equal(editor.streetsEditModeButton.gameObject, es.currentSelectedGameObject);
         editor.ResetControllerSelection(true);
         Assert.True(es.currentSelectedGameObject == null);
+    }
+
+    [Fact]
+    public void In_the_city_editor_B_on_the_panel_closes_an_open_side_window()
+    {
+        var editor = CityEditor(out var column);
+        var tiles = World.UI<ButtonController>("Tiles", 150, 900, 200, 60, column);
+        var more = World.UI<Button>("MoreCityOptionsButton", 150, 700, 200, 60, column);
+        var window = World.UI<RectTransform>("CityOptionsLeftPanel", 600, 540, 400, 800, editor.transform).gameObject;
+        more.onClick.AddListener(() => window.SetActive(!window.activeSelf));
+        World.Controls.SetMouseInputMode(false);
+        Host.Run(2.5f);
+        EventSystem.current.SetSelectedGameObject(tiles.gameObject);
+        World.Press("B");
+        Assert.False(window.activeSelf);
+        Assert.Equal(more.gameObject, EventSystem.current.currentSelectedGameObject);
     }
 
     private static DropdownController Row(string name, int value)
