@@ -105,11 +105,10 @@ namespace BepInEx.Configuration
         // What the file held for entries not bound yet, by "Section/Key".
         private readonly Dictionary<string, string> orphans = new();
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             ConfigFilePath = configPath;
             if (File.Exists(configPath)) Read();
-            else if (saveOnInit) Save();
         }
 
         public string ConfigFilePath { get; }
@@ -181,7 +180,7 @@ namespace BepInEx.Unity.IL2CPP
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>();
             Log = new ManualLogSource(meta.Name);
-            Config = new ConfigFile(Path.Combine("BepInEx", "config", meta.GUID + ".cfg"), false);
+            Config = new ConfigFile(Path.Combine("BepInEx", "config", meta.GUID + ".cfg"));
         }
 
         public ManualLogSource Log { get; }
