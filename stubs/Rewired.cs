@@ -48,7 +48,9 @@ namespace Rewired
         public float GetAxis(int i) => axes[i];
 
         /// <summary>The player's hand on a button, by its name, seen from the next frame on.</summary>
-        public void Set(string name, bool down) => live[buttons.FindIndex(b => b.elementIdentifier.name == name)] = down;
+        public void Set(string name, bool down) => live[IndexOf(name)] = down;
+
+        internal int IndexOf(string name) => buttons.FindIndex(b => b.elementIdentifier.name == name);
 
         public void SetAxis(int i, float value) => liveAxes[i] = value;
 
@@ -77,7 +79,7 @@ namespace Rewired
             var a = ReInput.mapping.GetAction(actionId);
             return a != null && ReInput.controllers.joysticks.Any(j =>
             {
-                int i = j.Buttons.ToList().FindIndex(b => b.elementIdentifier.name == a.element);
+                int i = j.IndexOf(a.element);
                 return i >= 0 && read(j, i);
             });
         }
