@@ -49,6 +49,8 @@ public sealed class Plugin : BasePlugin
             "How long after a click the game may still press the key (the hand moves to it first).");
         SelectUnderCursor = Config.Bind("Buttons", "SelectUnderCursor", true,
             "When the cursor moves onto a button, that button becomes the selected one, so a controller click presses what you point at and not a tab elsewhere.");
+        // A value of 0 means the game's own drag threshold is left unchanged rather than set to
+        // zero.
         DragThreshold = Config.Bind("CaseBoard", "DragThreshold", 24f,
             "How far (in pixels at 1080p) the cursor must move with the button held before a click becomes a drag. A shaky controller or trackpad click then opens the item instead of moving it. The game uses 10. 0 = leave the game's value.");
         PhoneLook = Config.Bind("Phone", "KeepViewOnPhone", true,
