@@ -505,8 +505,9 @@ internal static class CardTap
                 bool on = SelectPin(card);
                 Log("hold on '" + Name(card) + "': " + (on ? "selected" : "unselected"));
             }
-            // After 5 s held, the press is dropped and tracking stops.
-            if (Time.unscaledTime - downTime > 5f) card = null;   // left hanging
+            // After 5 s held, a press that selected nothing is dropped and tracking stops; a hold
+            // that selected is kept, so its release still ends the swallow.
+            if (!holdPicked && Time.unscaledTime - downTime > 5f) card = null;   // left hanging
             return;
         }
         if (holdPicked)   // the hold is over: the picture may open again shortly
