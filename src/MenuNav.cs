@@ -950,9 +950,6 @@ internal static class MenuNav
         // The 400-line cap is shared with the other move logs.
         if (moveLogs++ >= 400) return;
         Plugin.L.LogInfo($"[NAV] MOVE {lastScreen}: pad {PadState()} from {Describe(before.transform)} to {(cur != null ? Describe(cur.transform) : "nothing")}; {moveBeforeNav}");
-        // Logged here already, so not taken for a change of its own by the watch
-        lastSel = cur != null ? cur.Pointer : IntPtr.Zero;
-        selFrame = Time.frameCount;
         }
         catch (Exception e) { if (errs++ < 5) Plugin.L.LogWarning($"[NAV] move log: {e.Message}"); }
     }
