@@ -348,7 +348,7 @@ internal static class CardTap
                 // The box starts only after A has been held 0.15 s and the cursor has moved 12 px,
                 // so taps and small jitters stay the game's.
                 if (!boxOk || card != null || Time.unscaledTime - boxDown < 0.15f) return;
-                if (((Vector2)(Cursor() - boxStart)).magnitude < 12f) return;
+                if ((Cursor() - boxStart).magnitude < 12f) return;
                 boxOn = true;
                 if (boxLogs++ < 50) Plugin.L.LogInfo("[BOX] box select started");
             }
@@ -410,7 +410,7 @@ internal static class CardTap
             {
                 // WasCollected catches pins whose game object is already destroyed while the
                 // managed wrapper is still alive.
-                if (c == null || ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)c).WasCollected || c.rect == null) continue;
+                if (c == null || c.WasCollected || c.rect == null) continue;
                 var cv = c.rect.GetComponentInParent<Canvas>();
                 Camera cam = (cv != null && cv.renderMode != RenderMode.ScreenSpaceOverlay) ? cv.worldCamera : null;
                 // A press on one of the boxed pins keeps the whole selection held, so the group
@@ -429,7 +429,7 @@ internal static class CardTap
         for (int i = boxSet.Count - 1; i >= 0; i--)
         {
             var c = boxSet[i];
-            if (c == null || ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)c).WasCollected || !c.gameObject.activeInHierarchy)
+            if (c == null || c.WasCollected || !c.gameObject.activeInHierarchy)
             { boxSet.RemoveAt(i); continue; }   // pin gone for good: nothing to hold on
             try
             {
@@ -570,7 +570,7 @@ internal static class Presses
     private static bool MapFloor(int newFloor, bool forceLoad)
     {
         // A forced load always goes through.
-        if (!Plugin.OnePressPerClick.Value | forceLoad) return true;
+        if (!Plugin.OnePressPerClick.Value || forceLoad) return true;
         InputWatch.Seen();
         // LastDownFrame ties steps to a single press, so two steps count as a repeat only when no
         // new press came between them.

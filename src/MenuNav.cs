@@ -407,7 +407,7 @@ internal static class MenuNav
             // Links are put back only while a city screen is up; built holds only the current
             // screen's links.
             if (!Active || __instance == null || __instance.button == null) return;
-            var s = __instance.button.Cast<Selectable>();
+            var s = __instance.button;
             if (!built.TryGetValue(s.Pointer, out var nav)) return;
             var now = s.navigation;
             if (now.mode == nav.mode && Same(now.selectOnUp, nav.selectOnUp) && Same(now.selectOnDown, nav.selectOnDown) &&
