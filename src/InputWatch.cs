@@ -34,7 +34,7 @@ public class InputWatch : MonoBehaviour
     private static int lastCardFrame = -1;
     private static int mapNotesFrame = -1;
 
-    private static int photoErr, photoLogs, screenLogs;
+    private static int updateErr, photoLogs, screenLogs;
 
     private static bool wasOnBoard;
 
@@ -111,13 +111,13 @@ public class InputWatch : MonoBehaviour
         try { Drag(); } catch { }
         try { Phone(); } catch { }
         try { KeepCursor(); } catch { }
-        try { PhotoOnTop(); } catch (Exception e) { if (photoErr++ < 3) Plugin.L.LogWarning($"[PHOTO] {e.Message}"); }
-        try { KeepOnScreen(); } catch (Exception e) { if (photoErr++ < 3) Plugin.L.LogWarning($"[SCREEN] {e.Message}"); }
+        try { PhotoOnTop(); } catch (Exception e) { if (updateErr++ < 3) Plugin.L.LogWarning($"[PHOTO] {e.Message}"); }
+        try { KeepOnScreen(); } catch (Exception e) { if (updateErr++ < 3) Plugin.L.LogWarning($"[SCREEN] {e.Message}"); }
 
-        try { CardTap.MenuPending(); } catch (Exception e) { if (photoErr++ < 3) Plugin.L.LogWarning($"[MENU] {e.Message}"); }
-        try { CardTap.Resolve(); } catch (Exception e) { if (photoErr++ < 3) Plugin.L.LogWarning($"[TAP] {e.Message}"); }
-        try { CardTap.Box(); } catch (Exception e) { if (photoErr++ < 3) Plugin.L.LogWarning($"[BOX] {e.Message}"); }
-        try { MenuNav.Update(); } catch (Exception e) { if (photoErr++ < 3) Plugin.L.LogWarning($"[NAV] {e.Message}"); }
+        try { CardTap.MenuPending(); } catch (Exception e) { if (updateErr++ < 3) Plugin.L.LogWarning($"[MENU] {e.Message}"); }
+        try { CardTap.Resolve(); } catch (Exception e) { if (updateErr++ < 3) Plugin.L.LogWarning($"[TAP] {e.Message}"); }
+        try { CardTap.Box(); } catch (Exception e) { if (updateErr++ < 3) Plugin.L.LogWarning($"[BOX] {e.Message}"); }
+        try { MenuNav.Update(); } catch (Exception e) { if (updateErr++ < 3) Plugin.L.LogWarning($"[NAV] {e.Message}"); }
         try { CloseCard(); } catch (Exception e) { if (cardErr++ < 3) Plugin.L.LogWarning($"[CARD] {e.Message}"); }
 
         if (Plugin.SelectUnderCursor.Value)
@@ -126,7 +126,6 @@ public class InputWatch : MonoBehaviour
 
     private static void KeepCursor()
     {
-        InputController input;
         // While the virtual cursor is wanted on the board it takes priority, and the real cursor
         // is left alone.
         if (Time.unscaledTime <= PadCursorUntil && OnBoard())
@@ -142,7 +141,7 @@ public class InputWatch : MonoBehaviour
         if (Time.unscaledTime > CursorUntil || !OnBoard())
             return;
 
-        input = InputController.Instance;
+        var input = InputController.Instance;
         // SetCursorVisible only flips the variable, so a cursor the game had already hidden
         // would carry on not being drawn - drive the cursor itself to what the game expects
         if (input != null && !input.cursorVisible)
@@ -658,7 +657,6 @@ public class InputWatch : MonoBehaviour
         }
         catch { }
 
-        Vector3 mouse = Input.mousePosition;
-        return new Vector2(mouse.x, mouse.y);
+        return Input.mousePosition;
     }
 }
